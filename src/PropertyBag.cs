@@ -278,7 +278,7 @@ namespace evteto.view.mfw
 
       public string getName(int Index)
       {
-         Item Pair = getString(Index);
+         Item Pair = (Index < Items.Count) ? (Item)Items[Index] : null;
          if (Pair != null)
             return Pair.name;
          else
@@ -530,9 +530,7 @@ namespace evteto.view.mfw
 
          Item Pair = (Item)Items[Index];
 
-         // This check tests the name, not the value, so a bag item passes and the string getters
-         // then fail on the cast.
-         if (Pair.name.GetType() != typeof(string))
+         if (Pair.value.GetType() != typeof(string))
             return null;
 
          return Pair;
