@@ -1,7 +1,8 @@
 /* Stand-in for the native MessageFrameWork.dll, which can't be had here: the channel, message and
    worker entries that src/native/NativeMfw.cs declares and the C# code calls. Channels, routing
    and queues live in this one process; a SharedQueue worker serves on up to maxThreads threads, a
-   SerialQueue worker on one. No lock is held while C# code is called. */
+   SerialQueue worker on one, a PolledQueue worker on whichever thread polls it. No lock is held
+   while C# code is called. */
 #include <pthread.h>
 #include <stdlib.h>
 #include "mfw_stub.h"
@@ -13,9 +14,10 @@ typedef int (*messageHandler)(void *message, const char16_t *operation, bag *par
                               bag *response, void *binResp, int sbinResp);
 typedef void (*broadcastHandler)(void *message, const char16_t *eventClass, const char16_t *eventName, bag *params);
 typedef void (*abortHandler)(void *message);
+typedef void (*pollCallback)(const char16_t *workerName);
 
 enum { msgOk = 0, msgError = 1, msgRoutingFailed = 2, msgCancelled = 6 };
-enum { SharedQueue = 0, SerialQueue = 1 };
+enum { SharedQueue = 0, SerialQueue = 1, PolledQueue = 2 };
 
 typedef struct channel
 {
@@ -46,6 +48,7 @@ typedef struct message
     void *context;
     int refs;                           /* the handler's run and the reply each hold one */
     int pending, aborted, done;
+    long seq;                           /* the order in which messages were queued */
     struct message *next;               /* in the list of live messages */
     struct message *queued;             /* in its worker's queue */
 } message;
@@ -69,6 +72,8 @@ static int maxThreads = 4;
 static channel *channels;
 static worker *workers;
 static message *messages;
+static long queued;
+static pollCallback onPoll;
 
 static channel *openChannel(const char16_t *user, const char16_t *password)
 {
@@ -370,6 +375,7 @@ static message *queue(worker *w, channel *c, bag *params)
     bagAddRef(params);
     m->response = mfw_bagAlloc();
     m->refs = 2;
+    m->seq = queued++;
     m->next = messages;
     messages = m;
     if (w->tail)
@@ -381,10 +387,20 @@ static message *queue(worker *w, channel *c, bag *params)
     return m;
 }
 
-/* Under the lock: queues a request for the worker named service, or gives NULL when the channel
-   is NULL or closed or no worker holds the name. */
-static message *route(const char16_t *service, const char16_t *operation, bag *params, channel *c,
-                      finalCallback final, fragmentCallback fragment, void *context)
+/* Tells the poll callback that an item waits for w, if w is polled. */
+static void notify(worker *w)
+{
+    pthread_mutex_lock(&lock);
+    pollCallback cb = (w && w->type == PolledQueue) ? onPoll : NULL;
+    pthread_mutex_unlock(&lock);
+    if (cb)
+        cb(w->name);
+}
+
+/* Under the lock: queues a request for the worker named service and gives that worker, or gives
+   NULL when the channel is NULL or closed or no worker holds the name. */
+static worker *route(const char16_t *service, const char16_t *operation, bag *params, channel *c,
+                     waiter *waiter, finalCallback final, fragmentCallback fragment, void *context)
 {
     worker *w = (c && c->open) ? workers : NULL;
     while (w && !u16eq(w->name, service))
@@ -393,29 +409,29 @@ static message *route(const char16_t *service, const char16_t *operation, bag *p
         return NULL;
     message *m = queue(w, c, params);
     m->operation = u16dup(operation);
+    m->waiter = waiter;
     m->final = final;
     m->fragment = fragment;
     m->context = context;
-    return m;
+    return w;
 }
 
 /* Sends a request and waits for its reply. */
 static int send(const char16_t *service, const char16_t *operation, bag *params, bag *response,
                 channel *c, fragmentCallback fragment, void *context)
 {
-    waiter w = { 0, 0, response };
+    waiter wait = { 0, 0, response };
     pthread_mutex_lock(&lock);
-    message *m = route(service, operation, params, c, NULL, fragment, context);
-    if (m)
-        m->waiter = &w;
+    worker *w = route(service, operation, params, c, &wait, NULL, fragment, context);
     pthread_mutex_unlock(&lock);
-    if (!m)
+    if (!w)
         return msgRoutingFailed;
+    notify(w);
     pthread_mutex_lock(&lock);
-    while (!w.ready)
+    while (!wait.ready)
         pthread_cond_wait(&replied, &lock);
     pthread_mutex_unlock(&lock);
-    return w.result;
+    return wait.result;
 }
 
 EXPORT int mfw_sendMsg(const char16_t *service, const char16_t *operation, bag *params, bag *response, channel *c)
@@ -435,24 +451,27 @@ EXPORT void mfw_sendAsyncMsg(const char16_t *service, const char16_t *operation,
                              void *bin, int sbin, int takeOwnership, const char16_t *msgid)
 {
     pthread_mutex_lock(&lock);
-    message *m = route(service, operation, params, c, cbFinal, cbFragment, context);
+    worker *w = route(service, operation, params, c, NULL, cbFinal, cbFragment, context);
     pthread_mutex_unlock(&lock);
-    if (!m)
+    if (!w)
         cancelled(cbFinal, context, msgRoutingFailed);
+    notify(w);
 }
 
 EXPORT void mfw_postMsg(const char16_t *service, const char16_t *operation, bag *params, channel *c)
 {
     pthread_mutex_lock(&lock);
-    route(service, operation, params, c, NULL, NULL, NULL);
+    worker *w = route(service, operation, params, c, NULL, NULL, NULL, NULL);
     pthread_mutex_unlock(&lock);
+    notify(w);
 }
 
 /* Queues the event to every worker with a broadcast handler. */
 EXPORT void mfw_broadcast(const char16_t *eventClass, const char16_t *eventName, bag *params, channel *c)
 {
     pthread_mutex_lock(&lock);
-    for (worker *w = (c && c->open) ? workers : NULL; w; w = w->next)
+    worker *first = (c && c->open) ? workers : NULL;
+    for (worker *w = first; w; w = w->next)
     {
         if (w->onBroadcast)
         {
@@ -462,6 +481,12 @@ EXPORT void mfw_broadcast(const char16_t *eventClass, const char16_t *eventName,
         }
     }
     pthread_mutex_unlock(&lock);
+    /* workers are only ever put in front, so the list from first on stays as it was */
+    for (worker *w = first; w; w = w->next)
+    {
+        if (w->onBroadcast)
+            notify(w);
+    }
 }
 
 EXPORT const char16_t *mfw_msgServiceName(message *m)
@@ -508,4 +533,29 @@ EXPORT void mfw_msgMarkPending(message *m)
 EXPORT void mfw_msgSendResponse(message *m, int fOk, bag *params, void *bin, int sbin, int takeOwnership)
 {
     reply(m, fOk ? msgOk : msgError, params);
+}
+
+EXPORT void mfw_workerPollNotif(pollCallback cb)
+{
+    pthread_mutex_lock(&lock);
+    onPoll = cb;
+    pthread_mutex_unlock(&lock);
+}
+
+/* Handles on this thread the oldest item queued to the polled worker of that name, or to any
+   polled worker when name is NULL; 0 when none waits. */
+EXPORT int mfw_workerPoll(const char16_t *name)
+{
+    worker *pick = NULL;
+    pthread_mutex_lock(&lock);
+    for (worker *w = workers; w; w = w->next)
+    {
+        if (w->type == PolledQueue && w->head && (name ? u16eq(w->name, name) : !pick || w->head->seq < pick->head->seq))
+            pick = w;
+    }
+    message *m = pick ? take(pick) : NULL;
+    pthread_mutex_unlock(&lock);
+    if (m)
+        dispatch(m);
+    return m != NULL;
 }

@@ -25,7 +25,7 @@ namespace evteto.view.mfw.tests
          mfw.exit();
       }
 
-      static PropertyBag Bag(string name, string value)
+      internal static PropertyBag Bag(string name, string value)
       {
          PropertyBag bag = new PropertyBag();
          bag.add(name, value);
@@ -33,7 +33,7 @@ namespace evteto.view.mfw.tests
       }
 
       // Answers with the service's and operation's names and the parameters it was sent.
-      static bool Echo(IntPtr message, string operation, PropertyBag Params, ref PropertyBag Response)
+      internal static bool Echo(IntPtr message, string operation, PropertyBag Params, ref PropertyBag Response)
       {
          Response.add("Service", service.msgGetServiceName(message));
          Response.add("Operation", service.msgOperationName(message));
@@ -186,17 +186,18 @@ namespace evteto.view.mfw.tests
       public void ABroadcastReachesEveryWorkersHandler()
       {
          List<string> heard = new List<string>();
-         CountdownEvent both = new CountdownEvent(2);
+         // later tests' broadcasts reach these workers too
+         SemaphoreSlim each = new SemaphoreSlim(0);
          service.BroadcastHandler listen = (IntPtr message, string eventClass, string eventName, PropertyBag Params) =>
          {
             lock (heard)
                heard.Add(service.msgGetServiceName(message) + ":" + eventClass + "/" + eventName + "=" + Params.get("A"));
-            both.Signal();
+            each.Release();
          };
          service.addWorker("ListenerOne", "listens", service.serverType.SharedQueue, Echo, listen, null);
          service.addWorker("ListenerTwo", "listens", service.serverType.SerialQueue, Echo, listen, null);
          mfw.BroadcastMsg("news", "arrived", Bag("A", "1"));
-         Assert.True(both.Wait(Wait));
+         Assert.True(each.Wait(Wait) && each.Wait(Wait));
          heard.Sort();
          Assert.Equal(new[] { "ListenerOne:news/arrived=1", "ListenerTwo:news/arrived=1" }, heard);
       }
