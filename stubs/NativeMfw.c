@@ -333,19 +333,25 @@ static void *serve(void *arg)
     return NULL;
 }
 
+/* Under the lock: the worker of that name, or NULL. */
+static worker *findWorker(const char16_t *name)
+{
+    worker *w = workers;
+    while (w && !u16eq(w->name, name))
+        w = w->next;
+    return w;
+}
+
 EXPORT int mfw_addWorker(int flags, const char16_t *name, const char16_t *description,
                          messageHandler onMessage, broadcastHandler onBroadcast, abortHandler onAbort)
 {
     pthread_mutex_lock(&lock);
-    worker *w = (name && *name) ? workers : NULL;
-    while (w && !u16eq(w->name, name))
-        w = w->next;
-    if (!name || !*name || w)
+    if (!name || !*name || findWorker(name))
     {
         pthread_mutex_unlock(&lock);
         return 0;
     }
-    w = calloc(1, sizeof *w);
+    worker *w = calloc(1, sizeof *w);
     w->type = flags & 3;
     w->name = u16dup(name);
     w->onMessage = onMessage;
@@ -402,9 +408,7 @@ static void notify(worker *w)
 static worker *route(const char16_t *service, const char16_t *operation, bag *params, channel *c,
                      waiter *waiter, finalCallback final, fragmentCallback fragment, void *context)
 {
-    worker *w = (c && c->open) ? workers : NULL;
-    while (w && !u16eq(w->name, service))
-        w = w->next;
+    worker *w = (c && c->open) ? findWorker(service) : NULL;
     if (!w)
         return NULL;
     message *m = queue(w, c, params);
