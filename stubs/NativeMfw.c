@@ -153,12 +153,12 @@ EXPORT void mfw_channelRelease(channel *c)
     pthread_mutex_unlock(&lock);
 }
 
-/* Under the lock: frees m once the handler's run and the reply have both let go of it. */
+/* Frees m once the handler's run and the reply have both let go of it. */
 static void unref(message *m)
 {
-    if (--m->refs)
-        return;
-    for (message **p = &messages; *p; p = &(*p)->next)
+    pthread_mutex_lock(&lock);
+    int left = --m->refs;
+    for (message **p = &messages; !left && *p; p = &(*p)->next)
     {
         if (*p == m)
         {
@@ -166,6 +166,9 @@ static void unref(message *m)
             break;
         }
     }
+    pthread_mutex_unlock(&lock);
+    if (left)
+        return;
     mfw_bagRelease(m->params);
     mfw_bagRelease(m->response);
     free(m->operation);
@@ -197,12 +200,11 @@ static void reply(message *m, int result, bag *response)
     pthread_mutex_unlock(&lock);
     if (final)
         final(context, result, response, NULL, 0, NULL);
-    pthread_mutex_lock(&lock);
     unref(m);
-    pthread_mutex_unlock(&lock);
 }
 
-static void cancelled(finalCallback final, void *context, int result)
+/* Gives an async sender its final result with an empty reply. */
+static void finalEmpty(finalCallback final, void *context, int result)
 {
     bag *none = mfw_bagAlloc();
     final(context, result, none, NULL, 0, NULL);
@@ -239,12 +241,10 @@ static void abortMessages(channel *c)
         m->refs++;
         pthread_mutex_unlock(&lock);
         if (final)
-            cancelled(final, context, msgCancelled);
+            finalEmpty(final, context, msgCancelled);
         if (onAbort)
             onAbort(m);
-        pthread_mutex_lock(&lock);
         unref(m);
-        pthread_mutex_unlock(&lock);
     }
 }
 
@@ -302,9 +302,7 @@ static void dispatch(message *m)
         if (!pending)
             reply(m, ok ? msgOk : msgError, m->response);
     }
-    pthread_mutex_lock(&lock);
     unref(m);
-    pthread_mutex_unlock(&lock);
 }
 
 /* Under the lock: the oldest message queued to w, taken off its queue. */
@@ -458,7 +456,7 @@ EXPORT void mfw_sendAsyncMsg(const char16_t *service, const char16_t *operation,
     worker *w = route(service, operation, params, c, NULL, cbFinal, cbFragment, context);
     pthread_mutex_unlock(&lock);
     if (!w)
-        cancelled(cbFinal, context, msgRoutingFailed);
+        finalEmpty(cbFinal, context, msgRoutingFailed);
     notify(w);
 }
 
