@@ -31,7 +31,7 @@ public static class mfw {
        // call comes last once both handles are cleared.
        if (channel != System.IntPtr.Zero)
        {
-          evteto.view.mfw.native.NativeMfw.close(channel);
+          closeChannelInt();
           channel = System.IntPtr.Zero;
        }
        if (channel_auto != System.IntPtr.Zero)
@@ -52,7 +52,7 @@ public static class mfw {
           {
              return true;
           }
-          evteto.view.mfw.native.NativeMfw.close(channel);
+          closeChannelInt();
        }
        channel_isSharedMem = true;
        // in_open_channel is raised around the connect call so that ChannelCallback, which may fire
@@ -73,7 +73,7 @@ public static class mfw {
           {
              return true;
           }
-          evteto.view.mfw.native.NativeMfw.close(channel);
+          closeChannelInt();
        }
        channel_isSharedMem = false;
        channel_server = server;
@@ -89,7 +89,7 @@ public static class mfw {
        // could belong to another user.
        if (channel != System.IntPtr.Zero)
        {
-          evteto.view.mfw.native.NativeMfw.close(channel);
+          closeChannelInt();
        }
        channel_isSharedMem = false;
        channel_server = server;
@@ -137,7 +137,7 @@ public static class mfw {
     {
        if (channel != System.IntPtr.Zero)
        {
-          evteto.view.mfw.native.NativeMfw.close(channel);
+          closeChannelInt();
        }
        channel = System.IntPtr.Zero;
     }
