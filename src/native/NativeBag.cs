@@ -64,11 +64,7 @@ namespace evteto.view.mfw.native
         [DllImport("MessageFrameWork.dll", EntryPoint = "mfw_bagSetBag", CharSet = CharSet.Unicode)]
         public static extern void setBag(IntPtr bag, string name, IntPtr bagToAdd);
 
-        /// <summary>
-        /// No CharSet is given here, so the name marshals with the default ANSI setting while the
-        /// other name-based entry points pass UTF-16.
-        /// </summary>
-        [DllImport("MessageFrameWork.dll", EntryPoint = "mfw_bagGet", CallingConvention = CallingConvention.Cdecl)]
+        [DllImport("MessageFrameWork.dll", EntryPoint = "mfw_bagGet", CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr get(IntPtr bag, string name);
 
         [DllImport("MessageFrameWork.dll", EntryPoint = "mfw_bagGetBOOL", CharSet = CharSet.Unicode)]
