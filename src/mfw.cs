@@ -32,7 +32,6 @@ public static class mfw {
        if (channel != System.IntPtr.Zero)
        {
           closeChannelInt();
-          channel = System.IntPtr.Zero;
        }
        if (channel_auto != System.IntPtr.Zero)
        {
@@ -139,7 +138,6 @@ public static class mfw {
        {
           closeChannelInt();
        }
-       channel = System.IntPtr.Zero;
     }
 
     static public void PostMsg(string Service, string Operation, evteto.view.mfw.PropertyBag Params)
