@@ -170,9 +170,9 @@ namespace evteto.view.mfw.native
         public static string flatten(IntPtr bag) {
             // The flattened text is native memory. It is copied into a managed string first and
             // then released with NativeMfw.free, so the order of these steps matters.
-            IntPtr returns = flattenDLL(bag);
-            string ret = Marshal.PtrToStringUni(returns);
-            NativeMfw.free(returns);
+            IntPtr nativeText = flattenDLL(bag);
+            string ret = Marshal.PtrToStringUni(nativeText);
+            NativeMfw.free(nativeText);
             return ret;
         }
 
@@ -181,12 +181,12 @@ namespace evteto.view.mfw.native
         /// the pointer at IntPtr.Zero, because PtrToStringUni yields null for a zero pointer.
         /// </summary>
         public static int getNext(IntPtr bag, string Name, ref string valueRet, int index) {
-            IntPtr site = IntPtr.Zero;
-            int ret = getNextDLL(bag, Name, ref site, index);
+            IntPtr nativeValue = IntPtr.Zero;
+            int ret = getNextDLL(bag, Name, ref nativeValue, index);
             // The string must be copied before the free below, or it would be read from released
             // memory.
-            valueRet = Marshal.PtrToStringUni(site);
-            NativeMfw.free(site);
+            valueRet = Marshal.PtrToStringUni(nativeValue);
+            NativeMfw.free(nativeValue);
             return ret;
         }
 
@@ -195,17 +195,17 @@ namespace evteto.view.mfw.native
         /// buffer is released.
         /// </summary>
         public static string getErrorText(IntPtr bag) {
-            IntPtr errorsite = getErrorTextDLL(bag);
-            string errorreturns = Marshal.PtrToStringUni(errorsite);
-            NativeMfw.free(errorsite);
-            return errorreturns;
+            IntPtr nativeText = getErrorTextDLL(bag);
+            string ret = Marshal.PtrToStringUni(nativeText);
+            NativeMfw.free(nativeText);
+            return ret;
         }
 
         public static string formatError(IntPtr bag) {
-            IntPtr errorsite = formatErrorDLL(bag);
-            string errorreturns = Marshal.PtrToStringUni(errorsite);
-            NativeMfw.free(errorsite);
-            return errorreturns;
+            IntPtr nativeText = formatErrorDLL(bag);
+            string ret = Marshal.PtrToStringUni(nativeText);
+            NativeMfw.free(nativeText);
+            return ret;
         }
     }
 }
