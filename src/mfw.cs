@@ -534,7 +534,7 @@ public static class mfw {
     static private void myResponseFinal(System.IntPtr context, int respType, System.IntPtr response, System.IntPtr bin, int sbin, System.IntPtr fTakeBinaryOwnership)
     {
        bool lockTaken = false;
-       respfinal callbackPrims = null;
+       respfinal myRespFinal = null;
 
        try
        {
@@ -549,12 +549,12 @@ public static class mfw {
                 break;
              }
           }
-          foreach (respfinal tmpPrim in storedRespFinals)
+          foreach (respfinal tmpFinal in storedRespFinals)
           {
-             if (tmpPrim.context == context)
+             if (tmpFinal.context == context)
              {
-                callbackPrims = tmpPrim;
-                storedRespFinals.Remove(tmpPrim);
+                myRespFinal = tmpFinal;
+                storedRespFinals.Remove(tmpFinal);
                 break;
              }
           }
@@ -565,11 +565,11 @@ public static class mfw {
              System.Threading.Monitor.Exit(mfwWrapperLock);
        }
 
-       if (callbackPrims != null)
+       if (myRespFinal != null)
        {
           evteto.view.mfw.PropertyBag myResponse = evteto.view.mfw.PropertyBag.CopyFromNativeNew(response);
           // respType is cast to MsgSendResult without range checks.
-          callbackPrims.callback((MsgSendResult)respType, callbackPrims.asyncContext, myResponse);
+          myRespFinal.callback((MsgSendResult)respType, myRespFinal.asyncContext, myResponse);
        }
     }
     #endregion
