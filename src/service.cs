@@ -126,9 +126,8 @@ namespace evteto.view.mfw
 
         public static bool servicePoll()
         {
-            // The explicit (string)null cast selects the string overload, which passes a null
-            // service name to the native poll.
-            return NativeMfw.workerPoll((string)null);
+            // A null service name is passed to the native poll.
+            return NativeMfw.workerPoll(null);
         }
 
         public static bool servicePoll(string serviceName)
@@ -182,14 +181,12 @@ namespace evteto.view.mfw
 
         public static String msgGetServiceName(IntPtr message)
         {
-            IntPtr sn = NativeMfw.msgServiceName(message);
-            return Marshal.PtrToStringUni(sn);
+            return Marshal.PtrToStringUni(NativeMfw.msgServiceName(message));
         }
 
         public static String msgOperationName(IntPtr message)
         {
-            IntPtr on = NativeMfw.msgOperationName(message);
-            return Marshal.PtrToStringUni(on);
+            return Marshal.PtrToStringUni(NativeMfw.msgOperationName(message));
         }
 
         /// <summary>
@@ -262,8 +259,7 @@ namespace evteto.view.mfw
 		/// </summary>
 		private static ServiceData getService(IntPtr message)
 		{
-            IntPtr _serviceName = NativeMfw.msgServiceName(message);
-			string serviceName = Marshal.PtrToStringUni(_serviceName);
+			string serviceName = Marshal.PtrToStringUni(NativeMfw.msgServiceName(message));
 			lock (mfw.mfwWrapperLock)
 			{
 
