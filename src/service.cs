@@ -101,7 +101,7 @@ namespace evteto.view.mfw
 				storedServiceData.Add(serviceData);
 			}
 
-			// The serverType value goes in the low bits, and bit 32 is always set on top of it.
+			// The serverType value goes in the low bits, and the flag 32 is always set on top of it.
 			// For example, PolledQueue (2) becomes 34.
 			int typeCode = (int)type;
 			typeCode |= 32;
