@@ -153,7 +153,7 @@ namespace evteto.view.mfw
             {
                sErr += " - ";
             }
-            sErr += " (ErrorCode = " + Convert.ToInt32(numErr) + ")";
+            sErr += " (ErrorCode = " + numErr + ")";
          }
          else if (string.IsNullOrEmpty(sErr))
          {
@@ -236,7 +236,7 @@ namespace evteto.view.mfw
             int numErr = getInt("ErrorCode");
             if (numErr != 0)
             {
-               sErr = "ErrorCode = " + Convert.ToInt32(numErr);
+               sErr = "ErrorCode = " + numErr;
             }
          }
          return sErr;
