@@ -259,7 +259,7 @@ namespace evteto.view.mfw
 		/// </summary>
 		private static ServiceData getService(IntPtr message)
 		{
-			string serviceName = Marshal.PtrToStringUni(NativeMfw.msgServiceName(message));
+			string serviceName = msgGetServiceName(message);
 			lock (mfw.mfwWrapperLock)
 			{
 
