@@ -29,10 +29,7 @@ public static class mfw {
     {
        // The manual channel is closed before the auto channel is released, and the native exit
        // call comes last once both handles are cleared.
-       if (channel != System.IntPtr.Zero)
-       {
-          closeChannelInt();
-       }
+       closeChannelInt();
        if (channel_auto != System.IntPtr.Zero)
        {
           evteto.view.mfw.native.NativeMfw.Release(channel_auto);
@@ -134,10 +131,7 @@ public static class mfw {
 
     static public void closeChannel()
     {
-       if (channel != System.IntPtr.Zero)
-       {
-          closeChannelInt();
-       }
+       closeChannelInt();
     }
 
     static public void PostMsg(string Service, string Operation, evteto.view.mfw.PropertyBag Params)
